@@ -653,6 +653,16 @@ namespace MioBossRefightMod
             game->save.acquire(&mioFlag);
         }
 
+        static void RemoveFlag(Game* game, string flag)
+        {
+            var mioFlag = Util.StringToMioString(flag);
+            var entry = game->save.peek(&mioFlag);
+            if (entry != null)
+            {
+                entry->flags &= ~Save_entry.Flags.Acquired;
+            }
+        }
+
         static bool HasFlag(Game* game, string flag)
         {
             var mioFlag = Util.StringToMioString(flag);
