@@ -125,7 +125,7 @@ namespace MioBossRefightMod
             modPage = ModMenu.RegisterMod(this, "Boss Refight Mod", "Boss Refight Mod Options");
             close_menu_option = modPage.RegisterToggle("close_menu", "Close Menu", true, "Close the menu after starting a boss");
             health_info_option = modPage.RegisterToggle("health_info", "Show boss health info", false, "Show detailed information about a boss' health in the menu");
-            heal_start_option = modPage.RegisterToggle("heal_start", "Heal before fights", false, "Heals you before starting a boss (not yet implemented)");
+            heal_start_option = modPage.RegisterToggle("heal_start", "Heal before fights", false, "Heals you before starting a boss");
             menu_keybind = modPage.RegisterKeybind("menu_keybind", "Boss fight menu", global::MioGame.Key.KEY_MINUS, 0, 0, "Button to open the menu", true);
             wait_time_option = modPage.RegisterNumber("wait_time", "Wait time between bosses", 0, 10, 1, 2, "How long to wait after beating a boss to move on to the next boss during boss rush");
 
@@ -551,7 +551,7 @@ namespace MioBossRefightMod
 
         void Handle_boss_refight(Game* game)
         {
-            var mio = game->mio;
+            ref var mio = ref game->mio;
             if (Boss_refight_step != -1 && Boss_refight_request != "")
             {
                 var boss_locations_entry = Boss_Locations.GetValueOrDefault(Boss_refight_request);
