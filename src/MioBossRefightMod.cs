@@ -747,7 +747,7 @@ namespace MioBossRefightMod
         unsafe bool Slider(string label, int* val, int min, int max)
         {
             Text(label + ":");
-            fixed (byte* p = Utf8(""))
+            fixed (byte* p = Utf8("##" + label))
                 return Functions.ImGui__SliderInt((sbyte*)p, val, min, max, null, ImGuiSliderFlags_NoInput | ImGuiSliderFlags_ClampOnInput | ImGuiSliderFlags_ClampZeroRange);
         }
 
