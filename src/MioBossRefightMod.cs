@@ -244,7 +244,7 @@ namespace MioBossRefightMod
             }
             mio_in_boss_fight = __this->mio_in_boss_fight;
 
-            if (died_recently && died_recently_counter < (wait_time_option?.Value ?? 10) * 60)
+            if (died_recently && died_recently_counter <= (wait_time_option?.Value ?? 10) * 60)
             {
                 died_recently_counter++;
                 if (died_recently_counter >= (wait_time_option?.Value ?? 10) * 60)
