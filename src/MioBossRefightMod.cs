@@ -152,7 +152,7 @@ namespace MioBossRefightMod
 
         void Update_cam_prefix(Game* game)
         {
-            if (Boss_refight_step != -1 && Boss_refight_request != "")
+            if (Boss_refight_step > 0 && Boss_refight_request != "")
             {
                 game->game_cam.position = boss_camera_pos;
             }

@@ -145,6 +145,7 @@ public unsafe class JobTests
         s.Frame(5);
         Assert.Empty(s.Menu);
         Assert.Equal((-1680f, 1539f, 0f), s.Player);
+        Assert.Equal((-1680f, 1541f, 20f), s.Camera);
         s.Win();
         s.Frame(2 * 60 - 1);
         Assert.Equal((-1680f, 1539f, 0f), s.Player);
