@@ -182,12 +182,15 @@ public unsafe class JobTests
         s.Set("close_menu", false);
         ((NumberOption)s.page.Find("wait_time")).Value = 0;
         s.PressMenuKey();
-        s.Click("Start random boss rush");
-        s.Frame();
-        var order = RunRush(s);
-        Assert.NotEqual("Checkpoint", order[0]);
-        Assert.NotEqual("Checkpoint", order[^1]);
-        Assert.Equal(Default_boss_rush_order.Where(b => b != "Checkpoint").Order(), order.Where(b => b != "Checkpoint").Order());
+        for (int shuffle = 0; shuffle < 20; shuffle++)
+        {
+            s.Click("Start random boss rush");
+            s.Frame();
+            var order = RunRush(s);
+            Assert.NotEqual("Checkpoint", order[0]);
+            Assert.NotEqual("Checkpoint", order[^1]);
+            Assert.Equal(Default_boss_rush_order.Where(b => b != "Checkpoint").Order(), order.Where(b => b != "Checkpoint").Order());
+        }
     }
 
     [Fact]
