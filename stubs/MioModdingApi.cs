@@ -23,7 +23,7 @@ namespace MioModdingApi
     {
         public string Title;
         public string Description;
-        public readonly Dictionary<string, ModOption> Options = new();
+        readonly Dictionary<string, ModOption> options = new();
 
         public ToggleOption RegisterToggle(string id, string name, bool defaultValue, string description)
         {
@@ -40,14 +40,14 @@ namespace MioModdingApi
             return Add(new NumberOption(min, max) { Value = defaultValue }, id, name, description);
         }
 
-        public ModOption Find(string id) => Options.GetValueOrDefault(id);
+        public ModOption Find(string id) => options.GetValueOrDefault(id);
 
         T Add<T>(T option, string id, string name, string description) where T : ModOption
         {
             option.Id = id;
             option.Name = name;
             option.Description = description;
-            Options[id] = option;
+            options[id] = option;
             return option;
         }
     }
