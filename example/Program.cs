@@ -50,9 +50,9 @@ static unsafe class Program
         {
             case "key" when words.Length == 1:
                 Keyboard.press(Key.KEY_MINUS);
-                game->frame();
+                Frames(1);
                 Keyboard.release(Key.KEY_MINUS);
-                game->frame();
+                Frames(1);
                 break;
             case "click":
                 Functions.queued_clicks.Add(rest);
