@@ -237,7 +237,7 @@ namespace MioBossRefightMod
                 Start_next_boss_rush_boss();
             }
 
-            if (!__this->mio_in_boss_fight && mio_in_boss_fight)
+            if (!__this->mio_in_boss_fight && mio_in_boss_fight && Boss_refight_step == -1)
             {
                 died_recently = true;
                 died_recently_counter = 0;
@@ -442,6 +442,7 @@ namespace MioBossRefightMod
 
                         if (Button("Restart current boss", 120))
                         {
+                            died_recently = false;
                             RequestBoss(Current_boss_rush_order[Current_boss_index]);
                             if (close_menu_option?.Value == true)
                                 open = false;

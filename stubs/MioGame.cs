@@ -211,9 +211,12 @@ namespace MioGame
         }
 
         // One frame: fixed update, camera update, the boss health bar while in a boss fight, then the GUI render.
+        // A player moved during the fixed update has left the boss arena, which ends a boss fight.
         public void frame()
         {
+            var position = mio.loco.initial_position;
             fixed_update();
+            if (!position.Equals(mio.loco.initial_position)) mio_in_boss_fight = false;
             update_camera();
             if (mio_in_boss_fight)
             {

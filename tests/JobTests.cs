@@ -146,6 +146,17 @@ public unsafe class JobTests
         Assert.Empty(s.Menu);
         Assert.Equal((-1680f, 1539f, 0f), s.Player);
         Assert.Equal((-1680f, 1541f, 20f), s.Camera);
+        // Restarting the boss, mid-fight or during the wait after a win, keeps the rush on it.
+        s.game->begin_boss_fight("Egis", 10);
+        s.PressMenuKey();
+        s.Click("Restart current boss");
+        s.Frame(2 * 60 + 4);
+        Assert.Equal((-1680f, 1539f, 0f), s.Player);
+        s.Win();
+        s.PressMenuKey();
+        s.Click("Restart current boss");
+        s.Frame(2 * 60 + 4);
+        Assert.Equal((-1680f, 1539f, 0f), s.Player);
         s.Win();
         s.Frame(2 * 60 - 1);
         Assert.Equal((-1680f, 1539f, 0f), s.Player);
@@ -157,7 +168,10 @@ public unsafe class JobTests
         ((NumberOption)s.page.Find("wait_time")).Value = 0;
         s.Set("close_menu", false);
         foreach (var boss in new[] { "Acat", "Flora", "Crow", "Calderon" })
+        {
+            s.Frame(4);
             s.Win(boss);
+        }
         s.Frame();
         Assert.Equal((-1388.7153f, 1551.1289f, 0f), s.Player);
         Assert.Equal(["Current Boss:", "Checkpoint", "[Start next boss]", "[Restart current boss]", "[End boss rush]"],
