@@ -126,7 +126,7 @@ namespace MioBossRefightMod
             close_menu_option = modPage.RegisterToggle("close_menu", "Close Menu", true, "Close the menu after starting a boss");
             health_info_option = modPage.RegisterToggle("health_info", "Show boss health info", false, "Show detailed information about a boss' health in the menu");
             heal_start_option = modPage.RegisterToggle("heal_start", "Heal before fights", false, "Heals you before starting a boss");
-            menu_keybind = modPage.RegisterKeybind("menu_keybind", "Boss fight menu", global::MioGame.Key.KEY_MINUS, 0, 0, "Button to open the menu", true);
+            menu_keybind = modPage.RegisterKeybind("menu_keybind", "Boss fight menu", Key.KEY_MINUS, 0, 0, "Button to open the menu", true);
             wait_time_option = modPage.RegisterNumber("wait_time", "Wait time between bosses", 0, 10, 1, 2, "How long to wait after beating a boss to move on to the next boss during boss rush");
 
             LogMessage("Registered options");
@@ -165,8 +165,8 @@ namespace MioBossRefightMod
                 UpdateCursor();
                 if (!_isOpen) return;
 
-                var gui_disabled = global::MioGame.GlobalFunctions.Functions.ImGui__is_gui_disabled();
-                if (gui_disabled) global::MioGame.GlobalFunctions.Functions.ImGui__enable_gui();
+                var gui_disabled = Functions.ImGui__is_gui_disabled();
+                if (gui_disabled) Functions.ImGui__enable_gui();
 
                 try
                 {
@@ -174,7 +174,7 @@ namespace MioBossRefightMod
                 }
                 finally
                 {
-                    if (gui_disabled) global::MioGame.GlobalFunctions.Functions.ImGui__disable_gui();
+                    if (gui_disabled) Functions.ImGui__disable_gui();
                 }
             }
             catch (Exception e)
@@ -339,7 +339,7 @@ namespace MioBossRefightMod
         {
             try
             {
-                global::MioGame.GlobalFunctions.engine.gui.toggle_mouse_cursor(_isOpen);
+                MioGame.GlobalFunctions.engine.gui.toggle_mouse_cursor(_isOpen);
             }
             catch (Exception e)
             {
