@@ -185,7 +185,7 @@ namespace MioBossRefightMod
 
         void Boss_health_bar_prefix(TNode_Boss_fight_node bf, Boss_analyzer_state* s)
         {
-            Val_ref bossNode = (*bf.d->boss_node).data;
+            Val_ref bossNode = bf.d->boss_node->data;
             Boss* boss = (Boss*)bossNode.mem;
             boss_name = Util.MioStringToString(*bossNode.struct_name());
             float change = Math.Abs(boss_cur_health - boss->health.rt.cur_health);
@@ -253,8 +253,7 @@ namespace MioBossRefightMod
                     died_recently_counter = -1;
                     if (Started_boss_rush && Current_boss_index >= 0)
                     {
-                        var clean = Start_next_boss_rush_boss();
-                        if (!clean)
+                        if (!Start_next_boss_rush_boss())
                         {
                             Started_boss_rush = false;
                             Current_boss_index = -1;
@@ -373,12 +372,7 @@ namespace MioBossRefightMod
             fixed (byte* title = Utf8("Boss Fights"))
             {
                 var open = _isOpen;
-                var began = Functions.ImGui__Begin(
-                    (sbyte*)title,
-                    &open,
-                    WindowFlags_NoDocking);
-
-                if (began)
+                if (Functions.ImGui__Begin((sbyte*)title, &open, WindowFlags_NoDocking))
                 {
                     Functions.ImGui__Separator();
                     if (health_info_option?.Value == true)
@@ -538,7 +532,7 @@ namespace MioBossRefightMod
         {
             float new_camera_x = initial_camera_pos.x - initial_pos.x + x;
             float new_camera_y = initial_camera_pos.y - initial_pos.y + y;
-            var new_camera_pos = new Vec_float_3()
+            return new Vec_float_3()
             {
                 Base = new _vec_storage_float_3()
                 {
@@ -547,7 +541,6 @@ namespace MioBossRefightMod
                     z = initial_camera_pos.z,
                 }
             };
-            return new_camera_pos;
         }
 
         void Handle_boss_refight(Game* game)
