@@ -348,24 +348,24 @@ namespace MioBossRefightMod
 
         private unsafe void DrawMenu()
         {
-            var final_window = new ImVec2()
+            var window_pos = new ImVec2()
             {
                 x = 12f,
                 y = 12f,
             };
-            var final_pivot = new ImVec2()
+            var window_pivot = new ImVec2()
             {
                 x = 0,
                 y = 0,
             };
-            var final_size = new ImVec2()
+            var window_size = new ImVec2()
             {
                 x = 150,
                 y = 700,
             };
 
-            Functions.ImGui__SetNextWindowPos(&final_window, Cond_FirstUseEver, &final_pivot);
-            Functions.ImGui__SetNextWindowSize(&final_size, Cond_FirstUseEver);
+            Functions.ImGui__SetNextWindowPos(&window_pos, Cond_FirstUseEver, &window_pivot);
+            Functions.ImGui__SetNextWindowSize(&window_size, Cond_FirstUseEver);
             Functions.ImGui__SetNextWindowCollapsed(false, Cond_Always);
             Functions.ImGui__SetNextWindowBgAlpha(0.92f);
 
