@@ -26,8 +26,8 @@ unsafe class Session
         game->game_cam.position = Vec(0, 2, 20);
         mod.Initialize();
         page = ModMenu.GetPage(mod);
-        if (keyHeldAtStart) Keyboard.press(MioGame.Key.KEY_MINUS);
-        else Keyboard.release(MioGame.Key.KEY_MINUS);
+        if (keyHeldAtStart) Keyboard.press(Key.KEY_MINUS);
+        else Keyboard.release(Key.KEY_MINUS);
         Frame();
     }
 
@@ -44,9 +44,9 @@ unsafe class Session
 
     public void PressMenuKey()
     {
-        Keyboard.press(MioGame.Key.KEY_MINUS);
+        Keyboard.press(Key.KEY_MINUS);
         Frame();
-        Keyboard.release(MioGame.Key.KEY_MINUS);
+        Keyboard.release(Key.KEY_MINUS);
         Frame();
     }
 
